@@ -145,12 +145,12 @@ public partial class ILEmitter
 			long num = Marshal.ReadInt64(pointer);
 			return BitConverter.ToDouble(BitConverter.GetBytes(num), 0);
 		}
-		public override nint ReadIntPtr()
+		public override nint ToIntPtr()
 		{
 			// The pointer width follows the running process: 4 bytes in 32-bit, 8 bytes otherwise.
 			return (IntPtr.Size != 4) ? new IntPtr(Marshal.ReadInt64(pointer)) : new IntPtr(Marshal.ReadInt32(pointer));
 		}
-		public override nuint ReadUIntPtr()
+		public override nuint ToUIntPtr()
 		{
 			return new UIntPtr((IntPtr.Size != 4) ? ((ulong)Marshal.ReadInt64(pointer)) : ((uint)Marshal.ReadInt32(pointer)));
 		}
@@ -158,6 +158,10 @@ public partial class ILEmitter
 	private sealed class PinnedHandleTracker : IDisposable
 	{
 		private List<GCHandle> pinnedHandles;
+		public PinnedHandleTracker()
+		{
+			pinnedHandles = new List<GCHandle>();
+		}
 		public void Dispose()
 		{
 			// Every address returned by Pin stays fixed until this runs. Clearing afterwards makes

@@ -35,9 +35,9 @@ public partial class ILEmitter
                     flags |= 8;
                 }
 
-                if (!(bits < 9.223372036854776e+18))
+                if (!(number < 9.223372036854776e+18))
                 {
-                    bits = (ulong)((long)bits - 9.223372036854776e+18) + 9223372036854775808ul;
+                    bits = (ulong)(long)(number - 9.223372036854776e+18) + 9223372036854775808ul;
                 }
             }
             else if (!(number > -9.223372036854778e+18 && number < 9.223372036854776e+18))

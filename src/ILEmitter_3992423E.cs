@@ -52,7 +52,7 @@ public partial class ILEmitter
 
 	private sealed partial class EnumValueWrapper : ILEmitter.Accessor
 	{
-		public override UIntPtr AsNativeUnsigned()
+		public override UIntPtr ToUIntPtr()
 		{
 			ulong num;
 			// In a 32-bit process only the low 32 bits are used, because UIntPtr rejects values
@@ -83,7 +83,7 @@ public partial class ILEmitter
 			return this.innerValue.AsSingle();
 		}
 
-		public override IntPtr AsNativeInt()
+		public override IntPtr ToIntPtr()
 		{
 			// In a 32-bit process, IntPtr would throw OverflowException for a value outside the
 			// int range, so only the 32-bit reading is used there.
@@ -330,7 +330,7 @@ public partial class ILEmitter
 				{
 					if (obj.GetType().IsPrimitive)
 					{
-						IntPtr ptr = this.AsNativeInt();
+						IntPtr ptr = this.ToIntPtr();
 						Type declaringType = field.DeclaringType;
 						obj = Marshal.PtrToStructure(ptr, declaringType);
 					}
@@ -431,11 +431,11 @@ public partial class ILEmitter
 				// before the general IsValueType branch.
 				if (targetType == typeof(IntPtr))
 				{
-					return new ILEmitter.BinaryOperator(this.AsNativeInt());
+					return new ILEmitter.BinaryOperator(this.ToIntPtr());
 				}
 				if (targetType == typeof(UIntPtr))
 				{
-					return new ILEmitter.NativeUIntValue(this.AsNativeUnsigned());
+					return new ILEmitter.NativeUIntValue(this.ToUIntPtr());
 				}
 				if (targetType.IsValueType)
 				{
@@ -443,7 +443,7 @@ public partial class ILEmitter
 				}
 				if (targetType.IsPointer)
 				{
-					IntPtr intPtr = this.AsNativeInt();
+					IntPtr intPtr = this.ToIntPtr();
 					void* pointer = intPtr.ToPointer();
 					return new ILEmitter.PointerValue(Pointer.Box(pointer, targetType), targetType);
 				}
@@ -470,7 +470,7 @@ public partial class ILEmitter
 				{
 					if (obj.GetType().IsPrimitive)
 					{
-						IntPtr ptr = this.AsNativeInt();
+						IntPtr ptr = this.ToIntPtr();
 						Type declaringType = field.DeclaringType;
 						object structure = Marshal.PtrToStructure(ptr, declaringType);
 						obj = structure;
