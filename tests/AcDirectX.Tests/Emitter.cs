@@ -26,6 +26,11 @@ namespace AcDirectX.Tests
             return Invoke(() => typeof(ILEmitter).GetNestedType(type, BindingFlags.NonPublic).GetMethod(method, Any).Invoke(null, args));
         }
 
+        public static object Field(object target, string field)
+        {
+            return target.GetType().GetField(field, Any).GetValue(target);
+        }
+
         public static object Value(object value)
         {
             return Call(value, "GetValue");

@@ -132,7 +132,7 @@ namespace AcDirectX.Tests
             Call(table, "Upsert", 1, 0, (byte)0, 12, 13);
             Call(table, "Upsert", 2, 3, (byte)0, 14, 15);
             Call(table, "Upsert", 2, 1, (byte)1, 16, 17);
-            var entries = ((IEnumerable)table.GetType().GetField("entries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(table)).Cast<object>();
+            var entries = ((IEnumerable)Field(table, "entries")).Cast<object>();
             Assert.Equal(new[] { (1, 0), (2, 3), (2, 1) }, entries.Select(e => ((int)Call(e, "GetKey"), (int)Call(e, "GetRank"))));
 
             Call(table, "Store", 9);
@@ -163,7 +163,7 @@ namespace AcDirectX.Tests
             Assert.Equal(8, pair[0].A);
             tracker.Dispose();
             tracker.Dispose();
-            Assert.Empty((IList)tracker.GetType().GetField("pinnedHandles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tracker));
+            Assert.Empty((IList)Field(tracker, "pinnedHandles"));
         }
 
         [Fact]
