@@ -464,24 +464,30 @@ public partial class ILEmitter
 		public virtual void SetFieldValue(FieldInfo field, object value)
 		{
 			object obj = this.GetValue();
+			IntPtr ptr = IntPtr.Zero;
 			if (obj != null)
 			{
 				if (field.DeclaringType.IsValueType)
 				{
 					if (obj.GetType().IsPrimitive)
 					{
-						IntPtr ptr = this.ToIntPtr();
+						ptr = this.ToIntPtr();
 						Type declaringType = field.DeclaringType;
 						object structure = Marshal.PtrToStructure(ptr, declaringType);
 						obj = structure;
 					}
 				}
 			}
-			// The write lands on the boxed copy. Storing the box back through SetValue keeps the
-			// held struct in step with the change.
+			// The write lands on the boxed copy. A struct read from an address is written back to
+			// that memory; otherwise storing the box back through SetValue keeps the held struct
+			// in step with the change.
 			field.SetValue(obj, value);
 			ValueType valueType = obj as ValueType;
-			if (valueType != null)
+			if (ptr != IntPtr.Zero)
+			{
+				Marshal.StructureToPtr(obj, ptr, fDeleteOld: false);
+			}
+			else if (valueType != null)
 			{
 				this.SetValue(obj);
 			}

@@ -161,6 +161,10 @@ namespace AcDirectX.Tests
             Assert.Equal(new Pair { A = 7, B = 0.25 }, Value(structure));
             Call(structure, "SetFieldValue", typeof(Pair).GetField("A"), 8);
             Assert.Equal(8, pair[0].A);
+            object held = New("BinaryOperator", address);
+            Call(held, "SetFieldValue", typeof(Pair).GetField("B"), 0.5);
+            Assert.Equal(new Pair { A = 8, B = 0.5 }, pair[0]);
+            Assert.Equal(address, Value(held));
             tracker.Dispose();
             tracker.Dispose();
             Assert.Empty((IList)Field(tracker, "pinnedHandles"));
