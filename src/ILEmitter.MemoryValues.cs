@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 public partial class ILEmitter
 {
-	private sealed partial class BoxedValue : Composite
+	private sealed partial class MemoryValue : Composite
 	{
 		public override object GetValue()
 		{
@@ -299,12 +299,12 @@ public partial class ILEmitter
 	private sealed partial class IndexedEntryStack : EntryListBase
 	{
 		private Stack<int> indexStack;
-		private List<EntryComparer> entries;
+		private List<IndexedEntry> entries;
 		public int GetCount()
 		{
 			return indexStack.Count;
 		}
-		public EntryComparer Pop()
+		public IndexedEntry Pop()
 		{
 			return entries[indexStack.Pop()];
 		}
@@ -314,10 +314,10 @@ public partial class ILEmitter
 		}
 		public IndexedEntryStack()
 		{
-			entries = new List<EntryComparer>();
+			entries = new List<IndexedEntry>();
 			indexStack = new Stack<int>();
 		}
-		public EntryComparer Peek()
+		public IndexedEntry Peek()
 		{
 			return entries[indexStack.Peek()];
 		}

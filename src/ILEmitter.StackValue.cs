@@ -12,10 +12,10 @@ public partial class ILEmitter
 		/// </summary>
 		public void Upsert(int key, int rank, byte kind, int first, int second)
 		{
-			ILEmitter.EntryComparer entry = null;
+			ILEmitter.IndexedEntry entry = null;
 			for (int num = 0; num < this.entries.Count; num++)
 			{
-				ILEmitter.EntryComparer candidate = this.entries[num];
+				ILEmitter.IndexedEntry candidate = this.entries[num];
 				if (candidate.GetKey() == key && candidate.GetRank() == rank)
 				{
 					entry = candidate;
@@ -25,14 +25,14 @@ public partial class ILEmitter
 			if (entry == null)
 			{
 				bool flag = true;
-				entry = new ILEmitter.EntryComparer(key, rank);
+				entry = new ILEmitter.IndexedEntry(key, rank);
 				int num2 = 0;
 				// Inserts before the first entry that sorts after the new one, so entries that
 				// compare equal keep their arrival order. If nothing sorts after it, the flag
 				// stays set and the entry is appended.
 				while (num2 < this.entries.Count)
 				{
-					ILEmitter.EntryComparer existing = this.entries[num2];
+					ILEmitter.IndexedEntry existing = this.entries[num2];
 					if (entry.CompareTo(existing) < 0)
 					{
 						this.entries.Insert(num2, entry);
@@ -405,25 +405,25 @@ public partial class ILEmitter
 			case TypeCode.Boolean:
 				return new ILEmitter.BoolValue(this.AsBoolean());
 			case TypeCode.Char:
-				return new ILEmitter.CharAccessor(this.AsChar());
+				return new ILEmitter.CharValue(this.AsChar());
 			case TypeCode.SByte:
 				return new ILEmitter.SByteValue(this.AsSByte());
 			case TypeCode.Byte:
 				return new ILEmitter.ByteValue(this.AsByte());
 			case TypeCode.Int16:
-				return new ILEmitter.ConvertOperations(this.AsInt16());
+				return new ILEmitter.Int16Value(this.AsInt16());
 			case TypeCode.UInt16:
 				return new ILEmitter.UInt16Value(this.GetUInt16());
 			case TypeCode.Int32:
 				return new ILEmitter.Int32Value(this.AsInt32());
 			case TypeCode.UInt32:
-				return new ILEmitter.ConvertExpression(this.GetUInt32());
+				return new ILEmitter.UInt32Value(this.GetUInt32());
 			case TypeCode.Int64:
 				return new ILEmitter.Int64Value(this.AsInt64());
 			case TypeCode.UInt64:
 				return new ILEmitter.UInt64Value(this.AsUInt64());
 			case TypeCode.Single:
-				return new ILEmitter.ArithmeticExpression(this.AsSingle());
+				return new ILEmitter.SingleValue(this.AsSingle());
 			case TypeCode.Double:
 				return new ILEmitter.DoubleValue(this.AsDouble());
 			default:
@@ -431,7 +431,7 @@ public partial class ILEmitter
 				// before the general IsValueType branch.
 				if (targetType == typeof(IntPtr))
 				{
-					return new ILEmitter.BinaryOperator(this.ToIntPtr());
+					return new ILEmitter.NativeIntValue(this.ToIntPtr());
 				}
 				if (targetType == typeof(UIntPtr))
 				{
@@ -447,7 +447,7 @@ public partial class ILEmitter
 					void* pointer = intPtr.ToPointer();
 					return new ILEmitter.PointerValue(Pointer.Box(pointer, targetType), targetType);
 				}
-				return new ILEmitter.ArrayValue(this.GetValue());
+				return new ILEmitter.ObjectValue(this.GetValue());
 			}
 		}
 

@@ -69,13 +69,13 @@ public partial class ILEmitter
 		}
 	}
 
-	private sealed partial class BoxedValue : ILEmitter.Composite
+	private sealed partial class MemoryValue : ILEmitter.Composite
 	{
 		private IntPtr pointer;
 
 		private Type valueType;
 
-		public BoxedValue(IntPtr pointer, Type valueType)
+		public MemoryValue(IntPtr pointer, Type valueType)
 		{
 			this.pointer = pointer;
 			this.valueType = valueType;
@@ -83,21 +83,21 @@ public partial class ILEmitter
 
 		public override ILEmitter.StackValue Clone()
 		{
-			return new ILEmitter.BoxedValue(this.pointer, this.valueType);
+			return new ILEmitter.MemoryValue(this.pointer, this.valueType);
 		}
 	}
 
-	private sealed partial class ConvertExpression : ILEmitter.StackValue
+	private sealed partial class UInt32Value : ILEmitter.StackValue
 	{
-		public ConvertExpression(uint value)
+		public UInt32Value(uint value)
 		{
 			this.value = value;
 		}
 	}
 
-	private sealed partial class BinaryOperator : ILEmitter.Accessor
+	private sealed partial class NativeIntValue : ILEmitter.Accessor
 	{
-		public BinaryOperator(IntPtr handle)
+		public NativeIntValue(IntPtr handle)
 		{
 			this.SetValue(handle);
 		}
@@ -120,7 +120,7 @@ public partial class ILEmitter
 	}
 
 	/// <summary>
-	/// The native-int handlers that BinaryOperator calls on 4-byte processes. Each does what its
+	/// The native-int handlers that NativeIntValue calls on 4-byte processes. Each does what its
 	/// own name says, with plain int arithmetic: it wraps on overflow, and a zero divisor throws
 	/// DivideByZeroException.
 	/// </summary>
@@ -175,7 +175,7 @@ public partial class ILEmitter
 
 		public static ILEmitter.StackValue Normalize(ILEmitter.StackValue operand)
 		{
-			return ILEmitter.ConvertExpression.Normalize(operand);
+			return ILEmitter.UInt32Value.Normalize(operand);
 		}
 
 		public static ILEmitter.StackValue Modulo(ILEmitter.StackValue left, ILEmitter.StackValue right)
@@ -200,7 +200,7 @@ public partial class ILEmitter
 	}
 
 	/// <summary>
-	/// The native-int handlers that BinaryOperator calls on 8-byte processes, with plain long
+	/// The native-int handlers that NativeIntValue calls on 8-byte processes, with plain long
 	/// arithmetic as in Int32Value.
 	/// </summary>
 	private sealed partial class Int64Value : ILEmitter.Accessor
@@ -232,7 +232,7 @@ public partial class ILEmitter
 
 		/// <summary>
 		/// Returns Int32Value flags: 4 when the operands are equal, 32 when first &lt; second, and
-		/// 0 otherwise, as ArithmeticExpression.ConvertFromInt does.
+		/// 0 otherwise, as SingleValue.ConvertFromInt does.
 		/// </summary>
 		public static ILEmitter.StackValue Compare(ILEmitter.StackValue left, ILEmitter.StackValue right)
 		{
@@ -312,11 +312,11 @@ public partial class ILEmitter
 		}
 	}
 
-	private sealed class CharAccessor : ILEmitter.StackValue
+	private sealed class CharValue : ILEmitter.StackValue
 	{
 		private char value;
 
-		public CharAccessor(char value)
+		public CharValue(char value)
 		{
 			this.value = value;
 		}
@@ -333,7 +333,7 @@ public partial class ILEmitter
 
 		public override ILEmitter.StackValue Clone()
 		{
-			return new ILEmitter.CharAccessor(this.value);
+			return new ILEmitter.CharValue(this.value);
 		}
 	}
 
@@ -362,14 +362,11 @@ public partial class ILEmitter
 		}
 	}
 
-	/// <summary>
-	/// Holds a short operand.
-	/// </summary>
-	private sealed class ConvertOperations : ILEmitter.StackValue
+	private sealed class Int16Value : ILEmitter.StackValue
 	{
 		private short value;
 
-		public ConvertOperations(short value)
+		public Int16Value(short value)
 		{
 			this.value = value;
 		}
@@ -386,7 +383,7 @@ public partial class ILEmitter
 
 		public override ILEmitter.StackValue Clone()
 		{
-			return new ILEmitter.ConvertOperations(this.value);
+			return new ILEmitter.Int16Value(this.value);
 		}
 	}
 
@@ -431,7 +428,7 @@ public partial class ILEmitter
 
 		public override void SetValue(object source)
 		{
-			// An unboxing cast, as in BinaryOperator: source must be a boxed UIntPtr.
+			// An unboxing cast, as in NativeIntValue: source must be a boxed UIntPtr.
 			this.value = (UIntPtr)source;
 		}
 
@@ -480,11 +477,11 @@ public partial class ILEmitter
 	/// <summary>
 	/// Holds any other object, a reference or null, as it is.
 	/// </summary>
-	private sealed class ArrayValue : ILEmitter.StackValue
+	private sealed class ObjectValue : ILEmitter.StackValue
 	{
 		private object value;
 
-		public ArrayValue(object value)
+		public ObjectValue(object value)
 		{
 			this.value = value;
 		}
@@ -501,14 +498,14 @@ public partial class ILEmitter
 
 		public override ILEmitter.StackValue Clone()
 		{
-			return new ILEmitter.ArrayValue(this.value);
+			return new ILEmitter.ObjectValue(this.value);
 		}
 	}
 
 	/// <summary>
 	/// One (key, rank) entry of IndexedEntryStack, holding its records in the order added.
 	/// </summary>
-	private sealed class EntryComparer
+	private sealed class IndexedEntry
 	{
 		private int key;
 
@@ -516,7 +513,7 @@ public partial class ILEmitter
 
 		private List<(byte kind, int first, int second)> records = new List<(byte kind, int first, int second)>();
 
-		public EntryComparer(int key, int rank)
+		public IndexedEntry(int key, int rank)
 		{
 			this.key = key;
 			this.rank = rank;
@@ -536,7 +533,7 @@ public partial class ILEmitter
 		/// Orders by key ascending and, for equal keys, puts the larger rank first, so that Store
 		/// pushes the entry with the smallest rank last and Pop returns it first.
 		/// </summary>
-		public int CompareTo(ILEmitter.EntryComparer other)
+		public int CompareTo(ILEmitter.IndexedEntry other)
 		{
 			if (this.key != other.key)
 			{

@@ -145,7 +145,7 @@ public partial class ILEmitter
         }
     }
 
-    private sealed partial class ArithmeticExpression : ILEmitter.Accessor
+    private sealed partial class SingleValue : ILEmitter.Accessor
     {
         /// <summary>
         /// Holds a float operand. Every arithmetic result is built as a new instance, and no
@@ -153,7 +153,7 @@ public partial class ILEmitter
         /// </summary>
         private float value;
 
-        public ArithmeticExpression(float value)
+        public SingleValue(float value)
         {
             this.value = value;
         }
@@ -180,12 +180,12 @@ public partial class ILEmitter
 
         public static ILEmitter.StackValue FromFloatValue(ILEmitter.StackValue operand)
         {
-            return new ILEmitter.ArithmeticExpression(operand.AsSingle());
+            return new ILEmitter.SingleValue(operand.AsSingle());
         }
 
         public override ILEmitter.StackValue Clone()
         {
-            return new ILEmitter.ArithmeticExpression(this.value);
+            return new ILEmitter.SingleValue(this.value);
         }
 
         public override void SetValue(object source)
@@ -208,7 +208,7 @@ public partial class ILEmitter
         /// </summary>
         public static ILEmitter.StackValue Divide(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
-            return new ILEmitter.ArithmeticExpression(left.AsSingle() / right.AsSingle());
+            return new ILEmitter.SingleValue(left.AsSingle() / right.AsSingle());
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ public partial class ILEmitter
         {
             float dividend = left.AsSingle();
             float divisor = right.AsSingle();
-            return new ILEmitter.ArithmeticExpression(dividend % divisor);
+            return new ILEmitter.SingleValue(dividend % divisor);
         }
 
         public override uint GetUInt32()
@@ -244,12 +244,12 @@ public partial class ILEmitter
 
         public static ILEmitter.StackValue Quotient(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
-            return new ILEmitter.ArithmeticExpression(left.AsSingle() / right.AsSingle());
+            return new ILEmitter.SingleValue(left.AsSingle() / right.AsSingle());
         }
 
         public static ILEmitter.StackValue Negate(ILEmitter.StackValue operand)
         {
-            return new ILEmitter.ArithmeticExpression(-operand.AsSingle());
+            return new ILEmitter.SingleValue(-operand.AsSingle());
         }
 
         public override double AsDouble()
@@ -336,18 +336,18 @@ public partial class ILEmitter
                 result = (long)raw;
             }
 
-            return new ILEmitter.ArithmeticExpression(result);
+            return new ILEmitter.SingleValue(result);
         }
 
         public static ILEmitter.StackValue Add(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             float first = left.AsSingle();
             float second = right.AsSingle();
-            return new ILEmitter.ArithmeticExpression(first + second);
+            return new ILEmitter.SingleValue(first + second);
         }
     }
 
-    private sealed partial class ConvertExpression : ILEmitter.StackValue
+    private sealed partial class UInt32Value : ILEmitter.StackValue
     {
         /// <summary>
         /// Holds a uint operand. Signed accessors reinterpret its bits.
@@ -389,7 +389,7 @@ public partial class ILEmitter
 
         public override ILEmitter.StackValue Clone()
         {
-            return new ILEmitter.ConvertExpression(this.value);
+            return new ILEmitter.UInt32Value(this.value);
         }
 
         public override short AsInt16()
@@ -440,7 +440,7 @@ public partial class ILEmitter
         }
     }
 
-    private sealed partial class BinaryOperator : ILEmitter.Accessor
+    private sealed partial class NativeIntValue : ILEmitter.Accessor
     {
         /// <summary>
         /// inner mirrors handle at the process's pointer width and is rebuilt whenever SetValue
@@ -488,7 +488,7 @@ public partial class ILEmitter
 
         public override ILEmitter.StackValue Clone()
         {
-            return new ILEmitter.BinaryOperator(this.handle);
+            return new ILEmitter.NativeIntValue(this.handle);
         }
 
         public static ILEmitter.StackValue Multiply(ILEmitter.StackValue left, ILEmitter.StackValue right)

@@ -49,8 +49,8 @@ namespace AcDirectX.Tests
             object pointer = Call(number, "WrapForType", typeof(byte).MakePointerType());
             Assert.Equal(new IntPtr(65), Wrap(pointer, typeof(IntPtr)));
             var pair = new Pair { A = 1, B = 2.5 };
-            Assert.Equal(pair, Wrap(New("ArrayValue", pair), typeof(Pair)));
-            Assert.Equal("text", Wrap(New("ArrayValue", "text"), typeof(string)));
+            Assert.Equal(pair, Wrap(New("ObjectValue", pair), typeof(Pair)));
+            Assert.Equal("text", Wrap(New("ObjectValue", "text"), typeof(string)));
         }
 
         [Fact]
@@ -64,7 +64,7 @@ namespace AcDirectX.Tests
             Assert.Equal(0, Flags(upper));
             Assert.Equal(8, Flags(Static("DoubleValue", "Canonicalize", Unsigned(New("DoubleValue", double.NaN)))));
 
-            object wrapped = Static("ConvertExpression", "Normalize", Unsigned(New("UInt64Value", 4294967296ul)));
+            object wrapped = Static("UInt32Value", "Normalize", Unsigned(New("UInt64Value", 4294967296ul)));
             Assert.Equal(0, Value(wrapped));
             Assert.Equal(8, Flags(wrapped));
             object narrowed = Static("UInt64Value", "NarrowToLong", New("UInt64Value", 9223372036854775808ul));
@@ -75,8 +75,8 @@ namespace AcDirectX.Tests
             Assert.Equal(-56, Value(coerced));
             Assert.Equal(8, Flags(coerced));
 
-            Assert.Equal(8, Flags(Static("BinaryOperator", "Unwrap", New("UInt64Value", 9223372036854775808ul))));
-            object small = Static("BinaryOperator", "Unwrap", New("UInt64Value", 5ul));
+            Assert.Equal(8, Flags(Static("NativeIntValue", "Unwrap", New("UInt64Value", 9223372036854775808ul))));
+            object small = Static("NativeIntValue", "Unwrap", New("UInt64Value", 5ul));
             Assert.Equal(5L, Convert.ToInt64(Value(small)));
             Assert.Equal(0, Flags(small));
         }
@@ -84,8 +84,8 @@ namespace AcDirectX.Tests
         [Fact]
         public void NativeIntOperatorsGiveTheirHandlersResults()
         {
-            object left = New("BinaryOperator", new IntPtr(100));
-            object right = New("BinaryOperator", new IntPtr(6));
+            object left = New("NativeIntValue", new IntPtr(100));
+            object right = New("NativeIntValue", new IntPtr(6));
             var expected = new (string op, string int32Handler, long result)[]
             {
                 ("Add", "Nand", -5),
@@ -99,7 +99,7 @@ namespace AcDirectX.Tests
             };
             foreach (var row in expected)
             {
-                Assert.Equal(row.result, Convert.ToInt64(Value(Static("BinaryOperator", row.op, left, right))));
+                Assert.Equal(row.result, Convert.ToInt64(Value(Static("NativeIntValue", row.op, left, right))));
                 Assert.Equal((int)row.result, Value(Static("Int32Value", row.int32Handler, New("Int32Value", 100), New("Int32Value", 6))));
             }
 
@@ -107,21 +107,21 @@ namespace AcDirectX.Tests
             Assert.Equal(4, Value(Static("Int64Value", "Compare", New("Int64Value", 6L), New("Int64Value", 6L))));
             Assert.Equal(32, Value(Static("Int64Value", "Compare", New("Int64Value", -100L), New("Int64Value", 6L))));
             Assert.Equal(6, Value(Static("Int32Value", "Maximum", New("Int32Value", -100), New("Int32Value", 6))));
-            Assert.Equal(IntPtr.Size == 4 ? 100 : 0, Value(Static("BinaryOperator", "Subtract", left, right)));
-            Assert.Throws<DivideByZeroException>(() => Static("BinaryOperator", "ShiftRight", left, New("BinaryOperator", IntPtr.Zero)));
+            Assert.Equal(IntPtr.Size == 4 ? 100 : 0, Value(Static("NativeIntValue", "Subtract", left, right)));
+            Assert.Throws<DivideByZeroException>(() => Static("NativeIntValue", "ShiftRight", left, New("NativeIntValue", IntPtr.Zero)));
         }
 
         [Fact]
         public void FloatArithmeticAndCompare()
         {
-            Assert.Equal(3.75f, Value(Static("ArithmeticExpression", "Add", New("ArithmeticExpression", 1.5f), New("ArithmeticExpression", 2.25f))));
-            Assert.Equal(float.PositiveInfinity, Value(Static("ArithmeticExpression", "Divide", New("ArithmeticExpression", 1f), New("ArithmeticExpression", 0f))));
-            Assert.Equal(-1f, Value(Static("ArithmeticExpression", "Remainder", New("ArithmeticExpression", -7f), New("ArithmeticExpression", 3f))));
-            Assert.Equal(4, Value(Static("ArithmeticExpression", "ConvertFromInt", New("ArithmeticExpression", 2f), New("ArithmeticExpression", 2f))));
-            Assert.Equal(32, Value(Static("ArithmeticExpression", "ConvertFromInt", New("ArithmeticExpression", 1f), New("ArithmeticExpression", 2f))));
-            Assert.Equal(0, Value(Static("ArithmeticExpression", "ConvertFromInt", New("ArithmeticExpression", float.NaN), New("ArithmeticExpression", 2f))));
-            Assert.Equal(-1f, Value(Static("ArithmeticExpression", "FromUInt64", New("UInt64Value", ulong.MaxValue))));
-            Assert.Equal(1.8446744e19f, Value(Static("ArithmeticExpression", "FromUInt64", Unsigned(New("UInt64Value", ulong.MaxValue)))));
+            Assert.Equal(3.75f, Value(Static("SingleValue", "Add", New("SingleValue", 1.5f), New("SingleValue", 2.25f))));
+            Assert.Equal(float.PositiveInfinity, Value(Static("SingleValue", "Divide", New("SingleValue", 1f), New("SingleValue", 0f))));
+            Assert.Equal(-1f, Value(Static("SingleValue", "Remainder", New("SingleValue", -7f), New("SingleValue", 3f))));
+            Assert.Equal(4, Value(Static("SingleValue", "ConvertFromInt", New("SingleValue", 2f), New("SingleValue", 2f))));
+            Assert.Equal(32, Value(Static("SingleValue", "ConvertFromInt", New("SingleValue", 1f), New("SingleValue", 2f))));
+            Assert.Equal(0, Value(Static("SingleValue", "ConvertFromInt", New("SingleValue", float.NaN), New("SingleValue", 2f))));
+            Assert.Equal(-1f, Value(Static("SingleValue", "FromUInt64", New("UInt64Value", ulong.MaxValue))));
+            Assert.Equal(1.8446744e19f, Value(Static("SingleValue", "FromUInt64", Unsigned(New("UInt64Value", ulong.MaxValue)))));
         }
 
         [Fact]
@@ -145,23 +145,23 @@ namespace AcDirectX.Tests
         }
 
         [Fact]
-        public void BoxedValueReadsAndWritesPinnedMemory()
+        public void MemoryValueReadsAndWritesPinnedMemory()
         {
             var tracker = (IDisposable)New("PinnedHandleTracker");
             var pair = new Pair[1];
             var address = (IntPtr)Call(tracker, "Pin", pair);
-            object number = New("BoxedValue", address, typeof(int));
+            object number = New("MemoryValue", address, typeof(int));
             Call(number, "SetValue", 123);
             Assert.Equal(123, Value(number));
             Call(number, "SetValue", 1.5f);
             Assert.Equal(BitConverter.ToInt32(BitConverter.GetBytes(1.5f), 0), Call(number, "AsInt32"));
             Assert.Equal(1.5f, Call(number, "AsSingle"));
-            object structure = New("BoxedValue", address, typeof(Pair));
+            object structure = New("MemoryValue", address, typeof(Pair));
             Call(structure, "SetValue", new Pair { A = 7, B = 0.25 });
             Assert.Equal(new Pair { A = 7, B = 0.25 }, Value(structure));
             Call(structure, "SetFieldValue", typeof(Pair).GetField("A"), 8);
             Assert.Equal(8, pair[0].A);
-            object held = New("BinaryOperator", address);
+            object held = New("NativeIntValue", address);
             Call(held, "SetFieldValue", typeof(Pair).GetField("B"), 0.5);
             Assert.Equal(new Pair { A = 8, B = 0.5 }, pair[0]);
             Assert.Equal(address, Value(held));
@@ -185,10 +185,10 @@ namespace AcDirectX.Tests
             Call(Call(wrapper, "Clone"), "SetFieldValue", field, 9);
             Assert.Equal(9, Call(wrapper, "GetFieldValue", field));
 
-            object wide = Call(New("ConvertExpression", uint.MaxValue), "WrapForType", typeof(Wide));
+            object wide = Call(New("UInt32Value", uint.MaxValue), "WrapForType", typeof(Wide));
             Assert.Equal(Wide.Max, Value(wide));
             Assert.Equal(-1, Call(wide, "AsInt32"));
-            Assert.Throws<ArgumentException>(() => Call(New("ArrayValue", new object[] { null }), "WrapForType", typeof(Wide)));
+            Assert.Throws<ArgumentException>(() => Call(New("ObjectValue", new object[] { null }), "WrapForType", typeof(Wide)));
         }
     }
 }
