@@ -276,14 +276,14 @@ public partial class ILEmitter
 		{
 			ulong num = source.AsUInt64();
 			int flags = 0;
-			// Flag 8 is stored only when bit 0 of the rank is clear and the value does not fit in
+			// Flag 8 is stored only when bit 0 of the flags is clear and the value does not fit in
 			// a long. The cast keeps the bit pattern, so 2^63 becomes long.MinValue.
-			if ((source.GetRank() & 1) == 0 && num > long.MaxValue)
+			if ((source.GetFlags() & 1) == 0 && num > long.MaxValue)
 			{
 				flags = 8;
 			}
 			source = new Int64Value((long)num);
-			source.StoreInt(flags);
+			source.StoreFlags(flags);
 			return source;
 		}
 		public override Type GetValueType()

@@ -265,11 +265,11 @@ public partial class ILEmitter
 		public static ILEmitter.StackValue CoerceToSByte(ILEmitter.StackValue source)
 		{
 			ulong num = source.AsUInt64();
-			// Flag 8 is passed to StoreInt whenever the unsigned reading exceeds 127. For example,
+			// Flag 8 is passed to StoreFlags whenever the unsigned reading exceeds 127. For example,
 			// 200 becomes sbyte -56 with the flag set, and 100 stays 100 with flags 0.
 			int flags = (num > 127uL) ? 8 : 0;
 			source = new ILEmitter.Int32Value((sbyte)num);
-			source.StoreInt(flags);
+			source.StoreFlags(flags);
 			return source;
 		}
 
@@ -308,9 +308,9 @@ public partial class ILEmitter
 
 	private abstract partial class StackValue
 	{
-		public virtual int GetRank()
+		public virtual int GetFlags()
 		{
-			return this.cachedValue;
+			return this.flags;
 		}
 
 		public virtual sbyte AsSByte()
@@ -529,6 +529,6 @@ public partial class ILEmitter
 
 		public abstract ILEmitter.StackValue Clone();
 
-		private int cachedValue;
+		private int flags;
 	}
 }

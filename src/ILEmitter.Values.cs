@@ -7,13 +7,13 @@ public partial class ILEmitter
 	private abstract partial class StackValue
 	{
 		/// <summary>
-		/// Stores the flags that GetRank returns: a conversion stores flag 8 on its result when
+		/// Stores the flags that GetFlags returns: a conversion stores flag 8 on its result when
 		/// the source was out of range, and a caller sets bit 0 on an operand to ask for the
 		/// unsigned reading.
 		/// </summary>
-		public void StoreInt(int flags)
+		public void StoreFlags(int flags)
 		{
-			this.cachedValue = flags;
+			this.flags = flags;
 		}
 
 		public virtual uint GetUInt32()

@@ -17,7 +17,7 @@ public partial class ILEmitter
     {
         /// <summary>
         /// Converts a double operand to an Int64Value and records any range violation in the flags
-        /// it stores. When the low bit of GetRank() is set, the value is checked against the ulong
+        /// it stores. When the low bit of GetFlags() is set, the value is checked against the ulong
         /// range, and otherwise against the long range.
         /// </summary>
         public static ILEmitter.StackValue Canonicalize(ILEmitter.StackValue operand)
@@ -25,7 +25,7 @@ public partial class ILEmitter
             double number = operand.AsDouble();
             ulong bits = (ulong)(long)number;
             int flags = 0;
-            if ((operand.GetRank() & 1) != 0)
+            if ((operand.GetFlags() & 1) != 0)
             {
                 // Written as a negated conjunction so that NaN, for which both comparisons are
                 // false, also sets flag 8. The accepted range is -1 < number < 2^64, both ends
@@ -48,7 +48,7 @@ public partial class ILEmitter
             // The converted value is returned even when flag 8 is set, so callers must read the
             // stored flags to detect the overflow.
             ILEmitter.StackValue result = new ILEmitter.Int64Value((long)bits);
-            result.StoreInt(flags);
+            result.StoreFlags(flags);
             return result;
         }
 
@@ -319,7 +319,7 @@ public partial class ILEmitter
         }
 
         /// <summary>
-        /// The low bit of GetRank() decides how the 64 raw bits are read. For raw =
+        /// The low bit of GetFlags() decides how the 64 raw bits are read. For raw =
         /// 18446744073709551615, the set-bit path gives about 1.8446744e19, while the other path
         /// reads the bits as long -1 and gives -1.
         /// </summary>
@@ -327,7 +327,7 @@ public partial class ILEmitter
         {
             ulong raw = operand.AsUInt64();
             float result;
-            if ((operand.GetRank() & 1) != 0)
+            if ((operand.GetFlags() & 1) != 0)
             {
                 result = (float)(double)raw;
             }
@@ -411,13 +411,13 @@ public partial class ILEmitter
 
         /// <summary>
         /// Narrows to 32 bits and stores flag 8 when the source exceeds the range chosen by the low
-        /// bit of GetRank(). The result keeps only the low 32 bits, so 4294967296 becomes 0.
+        /// bit of GetFlags(). The result keeps only the low 32 bits, so 4294967296 becomes 0.
         /// </summary>
         public static ILEmitter.StackValue Normalize(ILEmitter.StackValue operand)
         {
             ulong raw = operand.AsUInt64();
             int flags = 0;
-            if ((operand.GetRank() & 1) != 0)
+            if ((operand.GetFlags() & 1) != 0)
             {
                 if (raw > uint.MaxValue)
                 {
@@ -430,7 +430,7 @@ public partial class ILEmitter
             }
 
             ILEmitter.StackValue result = new ILEmitter.Int32Value((int)raw);
-            result.StoreInt(flags);
+            result.StoreFlags(flags);
             return result;
         }
 

@@ -22,12 +22,12 @@ namespace AcDirectX.Tests
 
         private static int Flags(object value)
         {
-            return (int)Call(value, "GetRank");
+            return (int)Call(value, "GetFlags");
         }
 
         private static object Unsigned(object operand)
         {
-            Call(operand, "StoreInt", 1);
+            Call(operand, "StoreFlags", 1);
             return operand;
         }
 
