@@ -290,7 +290,7 @@ public partial class ILEmitter
 		{
 			return typeof(ulong);
 		}
-		public override Accessor ToEnumWrapper()
+		public override Accessor ToSigned()
 		{
 			// The same 64 bits are reinterpreted as signed.
 			return new Int64Value(AsInt64());

@@ -257,7 +257,7 @@ public partial class ILEmitter
 			return (uint)this.value;
 		}
 
-		public override ILEmitter.Accessor ToEnumWrapper()
+		public override ILEmitter.Accessor ToSigned()
 		{
 			return new ILEmitter.Int32Value(this.AsInt32());
 		}
@@ -503,7 +503,7 @@ public partial class ILEmitter
 			return Convert.ToInt32(this.GetValue());
 		}
 
-		public virtual ILEmitter.Accessor ToEnumWrapper()
+		public virtual ILEmitter.Accessor ToSigned()
 		{
 			throw new InvalidOperationException();
 		}

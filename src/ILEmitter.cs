@@ -377,7 +377,7 @@ public partial class ILEmitter
         /// <summary>
         /// Reinterprets the bits, so 4294967295 becomes Int32Value -1.
         /// </summary>
-        public override ILEmitter.Accessor ToEnumWrapper()
+        public override ILEmitter.Accessor ToSigned()
         {
             return new ILEmitter.Int32Value(this.AsInt32());
         }
