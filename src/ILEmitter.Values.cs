@@ -51,21 +51,21 @@ public partial class ILEmitter
 
 	private sealed partial class DoubleValue : ILEmitter.Accessor
 	{
-		private double lf;
+		private double value;
 
 		public DoubleValue(double value)
 		{
-			this.lf = value;
+			this.value = value;
 		}
 
 		public override object GetValue()
 		{
-			return this.lf;
+			return this.value;
 		}
 
 		public override ILEmitter.StackValue Clone()
 		{
-			return new ILEmitter.DoubleValue(this.lf);
+			return new ILEmitter.DoubleValue(this.value);
 		}
 	}
 

@@ -54,7 +54,7 @@ public partial class ILEmitter
 
         public override float AsSingle()
         {
-            return (float)lf;
+            return (float)this.value;
         }
 
         public static ILEmitter.StackValue Divide(ILEmitter.StackValue left, ILEmitter.StackValue right)
@@ -69,11 +69,11 @@ public partial class ILEmitter
             // constructor throws OverflowException there for values above uint.MaxValue.
             if (System.IntPtr.Size != 4)
             {
-                result = (ulong)lf;
+                result = (ulong)this.value;
             }
             else
             {
-                result = (uint)lf;
+                result = (uint)this.value;
             }
 
             return new System.UIntPtr(result);
@@ -91,11 +91,11 @@ public partial class ILEmitter
             // constructor throws OverflowException there for values outside the int range.
             if (System.IntPtr.Size != 4)
             {
-                result = (long)lf;
+                result = (long)this.value;
             }
             else
             {
-                result = (int)lf;
+                result = (int)this.value;
             }
 
             return new System.IntPtr(result);
@@ -104,44 +104,44 @@ public partial class ILEmitter
         public override bool AsBoolean()
         {
             // Convert.ToBoolean(double) is true for any nonzero value, and that includes NaN.
-            return System.Convert.ToBoolean(lf);
+            return System.Convert.ToBoolean(this.value);
         }
 
         public override uint GetUInt32()
         {
-            return (uint)lf;
+            return (uint)this.value;
         }
 
         public override char AsChar()
         {
-            return (char)(ushort)lf;
+            return (char)(ushort)this.value;
         }
 
         public override byte AsByte()
         {
-            return (byte)lf;
+            return (byte)this.value;
         }
 
         public override double AsDouble()
         {
-            return lf;
+            return this.value;
         }
 
         public override short AsInt16()
         {
-            return (short)lf;
+            return (short)this.value;
         }
 
         public override void SetValue(object source)
         {
             // This is an unboxing cast, so source must be a boxed double. A boxed float or int
             // throws InvalidCastException here.
-            lf = (double)source;
+            this.value = (double)source;
         }
 
         public override ulong AsUInt64()
         {
-            return (ulong)lf;
+            return (ulong)this.value;
         }
     }
 
