@@ -232,7 +232,7 @@ public partial class ILEmitter
 
 		/// <summary>
 		/// Returns Int32Value flags: 4 when the operands are equal, 32 when first &lt; second, and
-		/// 0 otherwise, as SingleValue.ConvertFromInt does.
+		/// 0 otherwise, as SingleValue.Compare does.
 		/// </summary>
 		public static ILEmitter.StackValue Compare(ILEmitter.StackValue left, ILEmitter.StackValue right)
 		{

@@ -261,7 +261,7 @@ public partial class ILEmitter
         /// Returns 4 when the operands are equal, 32 when first &lt; second, and 0 otherwise. The 0
         /// case covers first &gt; second and the unordered case where either operand is NaN.
         /// </summary>
-        public static ILEmitter.StackValue ConvertFromInt(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Compare(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             float first = left.AsSingle();
             float second = right.AsSingle();

@@ -117,9 +117,9 @@ namespace AcDirectX.Tests
             Assert.Equal(3.75f, Value(Static("SingleValue", "Add", New("SingleValue", 1.5f), New("SingleValue", 2.25f))));
             Assert.Equal(float.PositiveInfinity, Value(Static("SingleValue", "Divide", New("SingleValue", 1f), New("SingleValue", 0f))));
             Assert.Equal(-1f, Value(Static("SingleValue", "Remainder", New("SingleValue", -7f), New("SingleValue", 3f))));
-            Assert.Equal(4, Value(Static("SingleValue", "ConvertFromInt", New("SingleValue", 2f), New("SingleValue", 2f))));
-            Assert.Equal(32, Value(Static("SingleValue", "ConvertFromInt", New("SingleValue", 1f), New("SingleValue", 2f))));
-            Assert.Equal(0, Value(Static("SingleValue", "ConvertFromInt", New("SingleValue", float.NaN), New("SingleValue", 2f))));
+            Assert.Equal(4, Value(Static("SingleValue", "Compare", New("SingleValue", 2f), New("SingleValue", 2f))));
+            Assert.Equal(32, Value(Static("SingleValue", "Compare", New("SingleValue", 1f), New("SingleValue", 2f))));
+            Assert.Equal(0, Value(Static("SingleValue", "Compare", New("SingleValue", float.NaN), New("SingleValue", 2f))));
             Assert.Equal(-1f, Value(Static("SingleValue", "FromUInt64", New("UInt64Value", ulong.MaxValue))));
             Assert.Equal(1.8446744e19f, Value(Static("SingleValue", "FromUInt64", Unsigned(New("UInt64Value", ulong.MaxValue)))));
         }
