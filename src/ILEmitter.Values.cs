@@ -173,9 +173,9 @@ public partial class ILEmitter
 			return new ILEmitter.Int32Value(left.AsInt32() + right.AsInt32());
 		}
 
-		public static ILEmitter.StackValue Normalize(ILEmitter.StackValue operand)
+		public static ILEmitter.StackValue NarrowToInt(ILEmitter.StackValue operand)
 		{
-			return ILEmitter.UInt32Value.Normalize(operand);
+			return ILEmitter.UInt32Value.NarrowToInt(operand);
 		}
 
 		public static ILEmitter.StackValue Modulo(ILEmitter.StackValue left, ILEmitter.StackValue right)
@@ -266,7 +266,7 @@ public partial class ILEmitter
 			return new ILEmitter.Int64Value(left.AsInt64() + right.AsInt64());
 		}
 
-		public static ILEmitter.StackValue FromUInt64(ILEmitter.StackValue operand)
+		public static ILEmitter.StackValue NarrowToLong(ILEmitter.StackValue operand)
 		{
 			return ILEmitter.UInt64Value.NarrowToLong(operand);
 		}

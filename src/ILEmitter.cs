@@ -20,7 +20,7 @@ public partial class ILEmitter
         /// it stores. When the low bit of GetFlags() is set, the value is checked against the ulong
         /// range, and otherwise against the long range.
         /// </summary>
-        public static ILEmitter.StackValue Canonicalize(ILEmitter.StackValue operand)
+        public static ILEmitter.StackValue NarrowToLong(ILEmitter.StackValue operand)
         {
             double number = operand.AsDouble();
             ulong bits = (ulong)(long)number;
@@ -413,7 +413,7 @@ public partial class ILEmitter
         /// Narrows to 32 bits and stores flag 8 when the source exceeds the range chosen by the low
         /// bit of GetFlags(). The result keeps only the low 32 bits, so 4294967296 becomes 0.
         /// </summary>
-        public static ILEmitter.StackValue Normalize(ILEmitter.StackValue operand)
+        public static ILEmitter.StackValue NarrowToInt(ILEmitter.StackValue operand)
         {
             ulong raw = operand.AsUInt64();
             int flags = 0;
@@ -543,14 +543,14 @@ public partial class ILEmitter
             return ILEmitter.Int32Value.Merge(left, right);
         }
 
-        public static ILEmitter.StackValue Unwrap(ILEmitter.StackValue operand)
+        public static ILEmitter.StackValue NarrowToNativeInt(ILEmitter.StackValue operand)
         {
             if (System.IntPtr.Size != 4)
             {
-                return ILEmitter.Int64Value.FromUInt64(operand);
+                return ILEmitter.Int64Value.NarrowToLong(operand);
             }
 
-            return ILEmitter.Int32Value.Normalize(operand);
+            return ILEmitter.Int32Value.NarrowToInt(operand);
         }
 
         public override double AsDouble()

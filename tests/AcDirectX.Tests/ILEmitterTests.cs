@@ -56,15 +56,15 @@ namespace AcDirectX.Tests
         [Fact]
         public void NarrowingConversionsStoreTheOverflowFlag()
         {
-            object signed = Static("DoubleValue", "Canonicalize", New("DoubleValue", -12.75));
+            object signed = Static("DoubleValue", "NarrowToLong", New("DoubleValue", -12.75));
             Assert.Equal(-12L, Value(signed));
             Assert.Equal(0, Flags(signed));
-            object upper = Static("DoubleValue", "Canonicalize", Unsigned(New("DoubleValue", 1.5e19)));
+            object upper = Static("DoubleValue", "NarrowToLong", Unsigned(New("DoubleValue", 1.5e19)));
             Assert.Equal(15000000000000000000ul, unchecked((ulong)(long)Value(upper)));
             Assert.Equal(0, Flags(upper));
-            Assert.Equal(8, Flags(Static("DoubleValue", "Canonicalize", Unsigned(New("DoubleValue", double.NaN)))));
+            Assert.Equal(8, Flags(Static("DoubleValue", "NarrowToLong", Unsigned(New("DoubleValue", double.NaN)))));
 
-            object wrapped = Static("UInt32Value", "Normalize", Unsigned(New("UInt64Value", 4294967296ul)));
+            object wrapped = Static("UInt32Value", "NarrowToInt", Unsigned(New("UInt64Value", 4294967296ul)));
             Assert.Equal(0, Value(wrapped));
             Assert.Equal(8, Flags(wrapped));
             object narrowed = Static("UInt64Value", "NarrowToLong", New("UInt64Value", 9223372036854775808ul));
@@ -75,8 +75,8 @@ namespace AcDirectX.Tests
             Assert.Equal(-56, Value(coerced));
             Assert.Equal(8, Flags(coerced));
 
-            Assert.Equal(8, Flags(Static("NativeIntValue", "Unwrap", New("UInt64Value", 9223372036854775808ul))));
-            object small = Static("NativeIntValue", "Unwrap", New("UInt64Value", 5ul));
+            Assert.Equal(8, Flags(Static("NativeIntValue", "NarrowToNativeInt", New("UInt64Value", 9223372036854775808ul))));
+            object small = Static("NativeIntValue", "NarrowToNativeInt", New("UInt64Value", 5ul));
             Assert.Equal(5L, Convert.ToInt64(Value(small)));
             Assert.Equal(0, Flags(small));
         }
