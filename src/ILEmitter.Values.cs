@@ -168,7 +168,7 @@ public partial class ILEmitter
 			return new ILEmitter.Int32Value(~(left.AsInt32() | right.AsInt32()));
 		}
 
-		public static ILEmitter.StackValue Merge(ILEmitter.StackValue left, ILEmitter.StackValue right)
+		public static ILEmitter.StackValue Add(ILEmitter.StackValue left, ILEmitter.StackValue right)
 		{
 			return new ILEmitter.Int32Value(left.AsInt32() + right.AsInt32());
 		}
@@ -178,7 +178,7 @@ public partial class ILEmitter
 			return ILEmitter.UInt32Value.NarrowToInt(operand);
 		}
 
-		public static ILEmitter.StackValue Modulo(ILEmitter.StackValue left, ILEmitter.StackValue right)
+		public static ILEmitter.StackValue Remainder(ILEmitter.StackValue left, ILEmitter.StackValue right)
 		{
 			return new ILEmitter.Int32Value(left.AsInt32() % right.AsInt32());
 		}
@@ -225,7 +225,7 @@ public partial class ILEmitter
 			return new ILEmitter.Int64Value(this.value);
 		}
 
-		public static ILEmitter.StackValue BitwiseNand(ILEmitter.StackValue left, ILEmitter.StackValue right)
+		public static ILEmitter.StackValue Nand(ILEmitter.StackValue left, ILEmitter.StackValue right)
 		{
 			return new ILEmitter.Int64Value(~(left.AsInt64() & right.AsInt64()));
 		}
@@ -256,7 +256,7 @@ public partial class ILEmitter
 			return new ILEmitter.Int64Value(left.AsInt64() >> (right.AsInt32() & 63));
 		}
 
-		public static ILEmitter.StackValue BitwiseNor(ILEmitter.StackValue left, ILEmitter.StackValue right)
+		public static ILEmitter.StackValue Nor(ILEmitter.StackValue left, ILEmitter.StackValue right)
 		{
 			return new ILEmitter.Int64Value(~(left.AsInt64() | right.AsInt64()));
 		}

@@ -463,7 +463,7 @@ public partial class ILEmitter
                 return ILEmitter.Int32Value.Nand(left, right);
             }
 
-            return ILEmitter.Int64Value.BitwiseNand(left, right);
+            return ILEmitter.Int64Value.Nand(left, right);
         }
 
         public static ILEmitter.StackValue Subtract(ILEmitter.StackValue left, ILEmitter.StackValue right)
@@ -505,7 +505,7 @@ public partial class ILEmitter
         {
             if (System.IntPtr.Size != 4)
             {
-                return ILEmitter.Int64Value.BitwiseNor(left, right);
+                return ILEmitter.Int64Value.Nor(left, right);
             }
 
             return ILEmitter.Int32Value.Nor(left, right);
@@ -540,7 +540,7 @@ public partial class ILEmitter
                 return ILEmitter.Int64Value.Add(left, right);
             }
 
-            return ILEmitter.Int32Value.Merge(left, right);
+            return ILEmitter.Int32Value.Add(left, right);
         }
 
         public static ILEmitter.StackValue NarrowToNativeInt(ILEmitter.StackValue operand)
@@ -565,7 +565,7 @@ public partial class ILEmitter
                 return ILEmitter.Int64Value.Remainder(left, right);
             }
 
-            return ILEmitter.Int32Value.Modulo(left, right);
+            return ILEmitter.Int32Value.Remainder(left, right);
         }
 
         public static ILEmitter.StackValue BitOr(ILEmitter.StackValue left, ILEmitter.StackValue right)
