@@ -452,11 +452,12 @@ public partial class ILEmitter
         private nint handle;
 
         /// <summary>
-        /// Each static operator here dispatches on IntPtr.Size, calling the Int32Value handler on
-        /// 4-byte processes and the Int64Value handler otherwise. The handler names do not match
-        /// the operator names and are used as they stand.
+        /// Each static operator here dispatches on IntPtr.Size, calling the Int32Value handler of
+        /// the same name on 4-byte processes and the Int64Value one otherwise. Subtract is the
+        /// exception: it gives Int32Value.Maximum on 4-byte processes and Int64Value.Compare on
+        /// others.
         /// </summary>
-        public static ILEmitter.StackValue Add(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Nand(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size == 4)
             {
@@ -491,7 +492,7 @@ public partial class ILEmitter
             return new ILEmitter.NativeIntValue(this.handle);
         }
 
-        public static ILEmitter.StackValue Multiply(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue ShiftRight(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {
@@ -501,7 +502,7 @@ public partial class ILEmitter
             return ILEmitter.Int32Value.ShiftRight(left, right);
         }
 
-        public static ILEmitter.StackValue Divide(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Nor(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {
@@ -533,7 +534,7 @@ public partial class ILEmitter
             return this.inner.AsSByte();
         }
 
-        public static ILEmitter.StackValue Remainder(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Add(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {
@@ -558,7 +559,7 @@ public partial class ILEmitter
             return this.inner.AsDouble();
         }
 
-        public static ILEmitter.StackValue BitAnd(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Remainder(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {
@@ -568,7 +569,7 @@ public partial class ILEmitter
             return ILEmitter.Int32Value.Remainder(left, right);
         }
 
-        public static ILEmitter.StackValue BitOr(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Multiply(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {
@@ -578,7 +579,7 @@ public partial class ILEmitter
             return ILEmitter.Int32Value.Multiply(left, right);
         }
 
-        public static ILEmitter.StackValue ShiftRight(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue Divide(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {
@@ -603,7 +604,7 @@ public partial class ILEmitter
             return this.inner.AsInt32();
         }
 
-        public static ILEmitter.StackValue BitXor(ILEmitter.StackValue left, ILEmitter.StackValue right)
+        public static ILEmitter.StackValue ShiftLeft(ILEmitter.StackValue left, ILEmitter.StackValue right)
         {
             if (System.IntPtr.Size != 4)
             {

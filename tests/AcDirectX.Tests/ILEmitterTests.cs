@@ -86,21 +86,21 @@ namespace AcDirectX.Tests
         {
             object left = New("NativeIntValue", new IntPtr(100));
             object right = New("NativeIntValue", new IntPtr(6));
-            var expected = new (string op, string int32Handler, long result)[]
+            var expected = new (string name, long result)[]
             {
-                ("Add", "Nand", -5),
-                ("Multiply", "ShiftRight", 1),
-                ("Divide", "Nor", -103),
-                ("Remainder", "Add", 106),
-                ("BitAnd", "Remainder", 4),
-                ("BitOr", "Multiply", 600),
-                ("ShiftRight", "Divide", 16),
-                ("BitXor", "ShiftLeft", 6400),
+                ("Nand", -5),
+                ("ShiftRight", 1),
+                ("Nor", -103),
+                ("Add", 106),
+                ("Remainder", 4),
+                ("Multiply", 600),
+                ("Divide", 16),
+                ("ShiftLeft", 6400),
             };
             foreach (var row in expected)
             {
-                Assert.Equal(row.result, Convert.ToInt64(Value(Static("NativeIntValue", row.op, left, right))));
-                Assert.Equal((int)row.result, Value(Static("Int32Value", row.int32Handler, New("Int32Value", 100), New("Int32Value", 6))));
+                Assert.Equal(row.result, Convert.ToInt64(Value(Static("NativeIntValue", row.name, left, right))));
+                Assert.Equal((int)row.result, Value(Static("Int32Value", row.name, New("Int32Value", 100), New("Int32Value", 6))));
             }
 
             Assert.Equal(0, Value(Static("Int64Value", "Compare", New("Int64Value", 100L), New("Int64Value", 6L))));
@@ -108,7 +108,7 @@ namespace AcDirectX.Tests
             Assert.Equal(32, Value(Static("Int64Value", "Compare", New("Int64Value", -100L), New("Int64Value", 6L))));
             Assert.Equal(6, Value(Static("Int32Value", "Maximum", New("Int32Value", -100), New("Int32Value", 6))));
             Assert.Equal(IntPtr.Size == 4 ? 100 : 0, Value(Static("NativeIntValue", "Subtract", left, right)));
-            Assert.Throws<DivideByZeroException>(() => Static("NativeIntValue", "ShiftRight", left, New("NativeIntValue", IntPtr.Zero)));
+            Assert.Throws<DivideByZeroException>(() => Static("NativeIntValue", "Divide", left, New("NativeIntValue", IntPtr.Zero)));
         }
 
         [Fact]
