@@ -142,8 +142,7 @@ public partial class ILEmitter
 		}
 		public override double AsDouble()
 		{
-			long num = Marshal.ReadInt64(pointer);
-			return BitConverter.ToDouble(BitConverter.GetBytes(num), 0);
+			return BitConverter.ToDouble(BitConverter.GetBytes(Marshal.ReadInt64(pointer)), 0);
 		}
 		public override nint ToIntPtr()
 		{
@@ -174,9 +173,9 @@ public partial class ILEmitter
 		}
 		public nint Pin(object value)
 		{
-			GCHandle gCHandle = GCHandle.Alloc(value, GCHandleType.Pinned);
-			pinnedHandles.Add(gCHandle);
-			return gCHandle.AddrOfPinnedObject();
+			GCHandle handle = GCHandle.Alloc(value, GCHandleType.Pinned);
+			pinnedHandles.Add(handle);
+			return handle.AddrOfPinnedObject();
 		}
 	}
 	private sealed class ReflectiveValueBox : Accessor

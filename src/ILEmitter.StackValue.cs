@@ -13,9 +13,9 @@ public partial class ILEmitter
 		public void Upsert(int key, int rank, byte kind, int first, int second)
 		{
 			ILEmitter.IndexedEntry entry = null;
-			for (int num = 0; num < this.entries.Count; num++)
+			for (int i = 0; i < this.entries.Count; i++)
 			{
-				ILEmitter.IndexedEntry candidate = this.entries[num];
+				ILEmitter.IndexedEntry candidate = this.entries[i];
 				if (candidate.GetKey() == key && candidate.GetRank() == rank)
 				{
 					entry = candidate;
@@ -24,24 +24,24 @@ public partial class ILEmitter
 			}
 			if (entry == null)
 			{
-				bool flag = true;
+				bool append = true;
 				entry = new ILEmitter.IndexedEntry(key, rank);
-				int num2 = 0;
+				int index = 0;
 				// Inserts before the first entry that sorts after the new one, so entries that
-				// compare equal keep their arrival order. If nothing sorts after it, the flag
+				// compare equal keep their arrival order. If nothing sorts after it, append
 				// stays set and the entry is appended.
-				while (num2 < this.entries.Count)
+				while (index < this.entries.Count)
 				{
-					ILEmitter.IndexedEntry existing = this.entries[num2];
+					ILEmitter.IndexedEntry existing = this.entries[index];
 					if (entry.CompareTo(existing) < 0)
 					{
-						this.entries.Insert(num2, entry);
-						flag = false;
+						this.entries.Insert(index, entry);
+						append = false;
 						break;
 					}
-					num2++;
+					index++;
 				}
-				if (flag)
+				if (append)
 				{
 					this.entries.Add(entry);
 				}
@@ -87,7 +87,7 @@ public partial class ILEmitter
 		{
 			// In a 32-bit process, IntPtr would throw OverflowException for a value outside the
 			// int range, so only the 32-bit reading is used there.
-			long num = (IntPtr.Size != 4) ? this.AsInt64() : ((long)this.AsInt32());
+			long num = (IntPtr.Size != 4) ? this.AsInt64() : this.AsInt32();
 			return new IntPtr(num);
 		}
 
@@ -184,10 +184,7 @@ public partial class ILEmitter
 	{
 		public override void SetFieldValue(FieldInfo field, object value)
 		{
-			ILEmitter.StackValue target = this.inner;
-			FieldInfo fieldInfo = field;
-			object fieldValue = value;
-			target.SetFieldValue(fieldInfo, fieldValue);
+			this.inner.SetFieldValue(field, value);
 		}
 
 		public override object GetFieldValue(FieldInfo field)
@@ -275,7 +272,7 @@ public partial class ILEmitter
 
 		public override int AsInt32()
 		{
-			return (int)this.value;
+			return this.value;
 		}
 
 		public override byte AsByte()
@@ -330,9 +327,7 @@ public partial class ILEmitter
 				{
 					if (obj.GetType().IsPrimitive)
 					{
-						IntPtr ptr = this.ToIntPtr();
-						Type declaringType = field.DeclaringType;
-						obj = Marshal.PtrToStructure(ptr, declaringType);
+						obj = Marshal.PtrToStructure(this.ToIntPtr(), field.DeclaringType);
 					}
 				}
 			}
@@ -356,18 +351,18 @@ public partial class ILEmitter
 		public static ILEmitter.StackValue ConvertTo(ILEmitter.StackValue source, Type targetType)
 		{
 			object obj = source.GetValue();
-			int num;
+			int result;
 			// Returns 4 when the value is null or assignable to the target type, and 0 otherwise.
 			if (obj == null)
 			{
-				num = 4;
+				result = 4;
 			}
 			else
 			{
 				Type type = obj.GetType();
-				num = (type == targetType || targetType.IsAssignableFrom(type)) ? 4 : 0;
+				result = (type == targetType || targetType.IsAssignableFrom(type)) ? 4 : 0;
 			}
-			return new ILEmitter.Int32Value(num);
+			return new ILEmitter.Int32Value(result);
 		}
 
 		public virtual char AsChar()
@@ -389,8 +384,7 @@ public partial class ILEmitter
 				object obj = this.GetValue();
 				if (obj != null)
 				{
-					object obj2 = obj as Enum;
-					if (obj2 == null)
+					if (!(obj is Enum))
 					{
 						// Raw integers are turned into the target enum type. A value that is
 						// already an Enum, of any enum type, is kept as it is.
@@ -399,8 +393,7 @@ public partial class ILEmitter
 				}
 				return new ILEmitter.EnumValueWrapper((Enum)obj);
 			}
-			TypeCode typeCode = Type.GetTypeCode(targetType);
-			switch (typeCode)
+			switch (Type.GetTypeCode(targetType))
 			{
 			case TypeCode.Boolean:
 				return new ILEmitter.BoolValue(this.AsBoolean());
@@ -443,9 +436,7 @@ public partial class ILEmitter
 				}
 				if (targetType.IsPointer)
 				{
-					IntPtr intPtr = this.ToIntPtr();
-					void* pointer = intPtr.ToPointer();
-					return new ILEmitter.PointerValue(Pointer.Box(pointer, targetType), targetType);
+					return new ILEmitter.PointerValue(Pointer.Box(this.ToIntPtr().ToPointer(), targetType), targetType);
 				}
 				return new ILEmitter.ObjectValue(this.GetValue());
 			}
@@ -472,9 +463,7 @@ public partial class ILEmitter
 					if (obj.GetType().IsPrimitive)
 					{
 						ptr = this.ToIntPtr();
-						Type declaringType = field.DeclaringType;
-						object structure = Marshal.PtrToStructure(ptr, declaringType);
-						obj = structure;
+						obj = Marshal.PtrToStructure(ptr, field.DeclaringType);
 					}
 				}
 			}

@@ -30,7 +30,7 @@ public partial class ILEmitter
 		{
 			// In a 32-bit process only the 32-bit reading is used, because IntPtr rejects values
 			// wider than the pointer.
-			long num = (IntPtr.Size != 4) ? this.AsInt64() : ((long)this.AsInt32());
+			long num = (IntPtr.Size != 4) ? this.AsInt64() : this.AsInt32();
 			return new IntPtr(num);
 		}
 
