@@ -15,7 +15,7 @@ public partial class ILEmitter
 			switch (Type.GetTypeCode(valueType))
 			{
 			case TypeCode.Char:
-				return (char)(ushort)Marshal.ReadInt16(pointer);
+				return (char)Marshal.ReadInt16(pointer);
 			case TypeCode.SByte:
 				return (sbyte)Marshal.ReadByte(pointer);
 			case TypeCode.Byte:
@@ -113,7 +113,7 @@ public partial class ILEmitter
 		}
 		public override char AsChar()
 		{
-			return (char)(ushort)Marshal.ReadInt16(pointer);
+			return (char)Marshal.ReadInt16(pointer);
 		}
 		public override ushort GetUInt16()
 		{

@@ -264,7 +264,7 @@ public partial class ILEmitter
 			ulong num = source.AsUInt64();
 			// Flag 8 is passed to StoreFlags whenever the unsigned reading exceeds 127. For example,
 			// 200 becomes sbyte -56 with the flag set, and 100 stays 100 with flags 0.
-			int flags = (num > 127uL) ? 8 : 0;
+			int flags = (num > (ulong)sbyte.MaxValue) ? 8 : 0;
 			source = new ILEmitter.Int32Value((sbyte)num);
 			source.StoreFlags(flags);
 			return source;

@@ -114,7 +114,7 @@ public partial class ILEmitter
 
         public override char AsChar()
         {
-            return (char)(ushort)this.value;
+            return (char)this.value;
         }
 
         public override byte AsByte()
@@ -300,7 +300,7 @@ public partial class ILEmitter
 
         public override char AsChar()
         {
-            return (char)(ushort)this.value;
+            return (char)this.value;
         }
 
         public override short AsInt16()
